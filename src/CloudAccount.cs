@@ -14,7 +14,7 @@ namespace BeltaNex.Scanner;
 /// </summary>
 internal sealed class CloudAccount
 {
-    internal const string Origin = "https://app.reports.example";
+    internal const string Origin = "https://app.beltanex.xyz";
     internal const string Profile = "Production";
 
     private CoreWebView2 hv;
