@@ -57,7 +57,7 @@ internal sealed class CameraRtc : IDisposable
         try
         {
             var offer = await PageAsync("captureOffer", id, $"window.captureOffer({id})", 10, token);
-            var body = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(new { type = "offer", sdp = offer.GetProperty("sdp").GetString() }));
+            var body = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(new { type = "offer", sdp = offer.GetProperty("sdp").GetString() ?? throw new InvalidDataException() }));
             using var response = await Client.PostAsync(new UriBuilder("http", host, port, "/call/webrtc_local").Uri, new StringContent(body, Encoding.ASCII, "text/plain"), token);
             details["status"] = (int)response.StatusCode;
             if (response.StatusCode != HttpStatusCode.OK) throw new InvalidDataException();
