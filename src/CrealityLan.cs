@@ -36,7 +36,6 @@ internal sealed class CrealityLan
         var any = false;
         foreach (var read in reads)
         {
-            token.ThrowIfCancellationRequested();
             foreach (var result in await read)
             {
                 any |= result["outcome"] as string == "ok";

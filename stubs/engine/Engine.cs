@@ -41,7 +41,8 @@ internal static class Engine
             if (response.IsSuccessStatusCode) Found(host, 7125, "Moonraker", "moonraker", "/server/info", await response.Content.ReadAsStringAsync());
             return true;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException) { return false; }
+        catch (JsonException) { return true; }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return false; }
     }
 
     /// <summary>
@@ -85,7 +86,8 @@ internal static class Engine
             }
             return true;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException) { return false; }
+        catch (JsonException) { return true; }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return false; }
     }
 
     private static string Text(JsonElement element, string key) => element.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : "";
