@@ -36,7 +36,7 @@ internal sealed class CrealityLan
         var any = false;
         foreach (var read in reads)
         {
-            foreach (var result in await read)
+            foreach (var result in await read.WaitAsync(token))
             {
                 any |= result["outcome"] as string == "ok";
                 post(new { type = "creality", value = result });
