@@ -87,7 +87,7 @@ test('a scan: ready, session, scan keys, acks, credentials, then a saved ZIP of 
   deliver({ type: 'creality', value: { host: '127.0.0.1', outcome: 'unreachable' } });
   deliver({ type: 'formlabs', outcome: 'empty', printers: 0 });
   deliver({ type: 'end', outcome: 'finished' });
-  assert.deepEqual(sent.filter(message => message.type === 'ack').length, 3);
+  assert.equal(sent.filter(message => message.type === 'ack').length, 3);
   assert.equal($('status').textContent, strings.finished[0]);
 
   $('save').click();
