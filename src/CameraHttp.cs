@@ -192,8 +192,10 @@ static class CameraHttp {
             if (result?.Evidence.Details["result"] as string is "mjpeg")
                 await ReadSourceAsync(Controls(uri, true), "alternate", current == "/webcam/");
         }
-        foreach (var (uri, variant, snapshot) in origins.Where(item => !ReadOnlyResource(item.Url))) {
-            // Routes outside the read-only surface are reported, never requested.
+        foreach (var (uri, variant, snapshot) in origins.Where(
+            item => !ReadOnlyResource(item.Url) && !originsTried.Contains(item.Url))) {
+            // Routes outside the read-only surface that the preferred pass did not read are
+            // reported, never requested.
             await emit(new("http", Label(uri, snapshot), variant,
                 new() { ["result"] = "route_not_advertised" }, null, null, null));
         }

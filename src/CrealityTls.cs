@@ -176,6 +176,7 @@ internal sealed class CrealityTls
             .Any(e => now < e.Certificate.NotBefore.ToUniversalTime() ||
                       now > e.Certificate.NotAfter.ToUniversalTime())) return "certificate_time";
         // Expiry is reported separately; every remaining hard cryptographic/name/usage flag blocks.
+        if (errors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch)) return "name_mismatch";
         X509ChainStatusFlags allowed = X509ChainStatusFlags.RevocationStatusUnknown |
             X509ChainStatusFlags.OfflineRevocation;
         // So an expired leaf alone still verifies, with "expired" recorded in time.

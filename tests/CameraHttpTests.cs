@@ -65,6 +65,8 @@ public class CameraHttpTests
 
         Assert.Equal([8083], webRtc);
         Assert.Contains(evidence, item => item.Path == "/" && (string)item.Details["result"] == "html_wrapper" && (int)item.Details["signaling_port"] == 8083);
+        // The root was read, so it is not reported as a route left unrequested.
+        Assert.DoesNotContain(evidence, item => item.Path == "/" && (string)item.Details["result"] == "route_not_advertised");
     }
 
     [Fact]

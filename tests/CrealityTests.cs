@@ -7,7 +7,7 @@ namespace BeltaNex.Scanner;
 
 public class CrealityTests
 {
-    private static X509Certificate2 Certificate(string name, X509Certificate2? issuer, bool authority = false)
+    private static X509Certificate2 Certificate(string name, X509Certificate2? issuer, bool authority = false, string? dnsName = null)
     {
         var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var request = new CertificateRequest("CN=" + name, key, HashAlgorithmName.SHA256);
@@ -15,7 +15,8 @@ public class CrealityTests
         if (!authority)
         {
             var names = new SubjectAlternativeNameBuilder();
-            names.AddIpAddress(IPAddress.Loopback);
+            if (dnsName is null) names.AddIpAddress(IPAddress.Loopback);
+            else names.AddDnsName(dnsName);
             request.CertificateExtensions.Add(names.Build());
             request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
         }
@@ -55,6 +56,7 @@ public class CrealityTests
     public async Task VerifiedChainReadsFieldsThenRejectsAChangedLeaf()
     {
         using var authority = Certificate("authority", null, true);
+        using var otherHost = Certificate("printer", authority, dnsName: "other-printer.local");
         using var first = Certificate("printer", authority);
         using var second = Certificate("printer", authority);
         var tls = new CrealityTls(authority, false);
@@ -73,6 +75,11 @@ public class CrealityTests
             tls.Record(result);
             return result;
         }
+
+        // A leaf of the same authority issued for another host is rejected, and is not kept.
+        var misnamed = await ReadAsync(otherHost);
+        Assert.Equal("tls_unverified", misnamed["outcome"]);
+        Assert.Equal("name_mismatch", ((Dictionary<string, object?>)misnamed["tls"]!)["reason"]);
 
         var verified = await ReadAsync(first);
         Assert.Equal("ok", verified["outcome"]);
