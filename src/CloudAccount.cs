@@ -17,7 +17,7 @@ internal sealed class CloudAccount
     internal const string Origin = "https://app.beltanex.xyz";
     internal const string Profile = "Production";
 
-    private CoreWebView2 hv;
+    private CoreWebView2 browser;
 
     internal sealed record Session(string Email, string Token);
 
@@ -25,7 +25,7 @@ internal sealed class CloudAccount
 
     public CloudAccount(CoreWebView2 browser)
     {
-        hv = browser;
+        this.browser = browser;
     }
 
     /// <summary>
@@ -46,7 +46,7 @@ internal sealed class CloudAccount
     {
         try
         {
-            IReadOnlyList<CoreWebView2Cookie> cookies = await hv.CookieManager.GetCookiesAsync(
+            IReadOnlyList<CoreWebView2Cookie> cookies = await browser.CookieManager.GetCookiesAsync(
                 Origin + "/desktop-scanner/session");
             // With no cookies there can be no session, so no request is made.
             if (cookies.Count == 0)
@@ -128,7 +128,7 @@ internal sealed class CloudAccount
     private async Task<HttpClient> ClientAsync(string route)
     {
         CookieContainer cookies = new();
-        IReadOnlyList<CoreWebView2Cookie> live = await hv.CookieManager.GetCookiesAsync(Origin + route);
+        IReadOnlyList<CoreWebView2Cookie> live = await browser.CookieManager.GetCookiesAsync(Origin + route);
         foreach (CoreWebView2Cookie cookie in live)
         {
             // Every cookie is stored against Origin, whatever its own domain, so it is only ever
