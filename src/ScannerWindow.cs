@@ -23,7 +23,7 @@ internal sealed partial class ScannerWindow : Form
     private CloudAccount cloud;
     private Process? engine;
     private CancellationTokenSource? scanCancellation;
-    private readonly Dictionary<int,(string t,IPEndPoint ep)> cameraEndpoints=new();
+    private readonly Dictionary<int,(string Transport,IPEndPoint Endpoint)> cameraEndpoints=new();
     private readonly HashSet<int> observableEndpoints = new();
     private TaskCompletionSource? acknowledgement;
     private int? credentialRequest;
@@ -38,7 +38,7 @@ internal sealed partial class ScannerWindow : Form
         Size = new Size(Math.Min(1240, area.Width), Math.Min(880, area.Height)); WindowState = FormWindowState.Maximized; MinimumSize = new Size(530, 520);
         StartPosition = FormStartPosition.CenterScreen; Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath)!;
         Controls.Add(scanner); Controls.Add(accountPanel);
-        back.Text = "‹  " + Program.Text("back") + "     ·     https://app.beltanex.xyz";
+        back.Text = "‹  " + Program.Text("back") + "     ·     " + CloudAccount.Origin;
         accountPanel.Controls.Add(website); accountPanel.Controls.Add(back);
         back.Click += (_, _) => HideWebsite();
         Shown += async (_, _) => { try { await InitializeAsync(); } catch { if (closing) { return; } MessageBox.Show(this, Program.Text("runtime"), Text, MessageBoxButtons.OK, MessageBoxIcon.Error); Close(); } };
@@ -68,7 +68,7 @@ internal sealed partial class ScannerWindow : Form
 
     private async Task InitializeAsync()
     {
-        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BeltaNex", "Scanner", "Production");
+        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BeltaNex", "Scanner", CloudAccount.Profile);
         var env = await CoreWebView2Environment.CreateAsync(null, root);
         await scanner.EnsureCoreWebView2Async(env); await website.EnsureCoreWebView2Async(env);
         var view = scanner.CoreWebView2;
@@ -165,7 +165,7 @@ internal sealed partial class ScannerWindow : Form
         {
             // Registration opens in the default browser, because the embedded account view blocks
             // register paths.
-            try { Process.Start(new ProcessStartInfo("https://app.beltanex.xyz/auth/register") { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo(CloudAccount.Origin + "/auth/register") { UseShellExecute = true }); }
             catch (Win32Exception) { Post(new { type = "registerError" }); }
             return;
         }
@@ -178,7 +178,7 @@ internal sealed partial class ScannerWindow : Form
             switch (type)
             {
                 case "login":
-                    scanner.Hide(); accountPanel.Show(); accountPanel.BringToFront(); website.Focus(); website.CoreWebView2.Navigate("https://app.beltanex.xyz/auth/login"); break;
+                    scanner.Hide(); accountPanel.Show(); accountPanel.BringToFront(); website.Focus(); website.CoreWebView2.Navigate(CloudAccount.Origin + "/auth/login"); break;
                 // Clearing cookies and DOM storage in the shared profile ends the cloud session.
                 // The generation bump drops any pending login result.
                 case "logout": authGeneration++; await website.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.Cookies | CoreWebView2BrowsingDataKinds.AllDomStorage); ShowSession(new("signFirst", null)); break;
@@ -310,7 +310,6 @@ internal sealed partial class ScannerWindow : Form
         // A reply must name the printer the engine is currently asking about, while the engine is
         // still running.
         var process = engine; if (process is null || process.HasExited || credentialRequest is not int id || msg.GetProperty("printer_id").GetInt32() != id) return;
-        id = credentialRequest.Value;
         object response;
         if (msg.TryGetProperty("skip", out var skip) && skip.ValueKind == JsonValueKind.True) response = new { printer_id = id, skip = true };
         else if (credentialProtocol == "anycubic_kobra_signed")
