@@ -535,7 +535,7 @@ static class CameraHttp {
                     afterSeparator = false;
                 } else {
                     // MaxJpeg plus one, so a maximum-size part followed by its CR still fits.
-                    jpeg = await reader.Until(nextSeparator, 1048577);
+                    jpeg = await reader.Until(nextSeparator, MaxJpeg + 1);
                     if (jpeg.Length > 0 && jpeg[^1] == '\r') Array.Resize(ref jpeg, jpeg.Length - 1);
                     afterSeparator = true;
                 }
@@ -634,9 +634,9 @@ static class CameraHttp {
             } else {
                 // HTML is read as a prefix of at most MaxPage bytes, so a long page is truncated
                 // rather than rejected.
-                var paxxStatus = mediaType is "text/html" or "application/xhtml+xml";
-                var part = await Body(response.Content, paxxStatus ? MaxPage : MaxJpeg,
-                    request.Token, paxxStatus);
+                var html = mediaType is "text/html" or "application/xhtml+xml";
+                var part = await Body(response.Content, html ? MaxPage : MaxJpeg,
+                    request.Token, html);
                 if (JpegSize(part, out var width, out var height)) {
                     // A JPEG from /screen/ or from the root discovery read is classified, but
                     // firstJpeg stays null, so it is not a camera sample.
@@ -679,7 +679,7 @@ static class CameraHttp {
                         }
                     }
                 }
-                else if (paxxStatus || (part.Length <= MaxPage &&
+                else if (html || (part.Length <= MaxPage &&
                          Encoding.ASCII.GetString(part.AsSpan(0, Math.Min(part.Length, 256)))
                          .TrimStart().StartsWith('<'))) {
                     // An undeclared body is treated as a page only if it fits in MaxPage and
