@@ -25,14 +25,14 @@ internal static class FormlabsScan
 
         internal async Task Authenticate()
         {
-            var e = await Request("o/token/", true);
-            var t = StringField(e, "access_token"); int expiresIn;
-            if (t is null || !Valid(t, 4096) || t.Any(c => c <= ' ' || c >= 127) || !string.Equals(StringField(e, "token_type"), "Bearer", StringComparison.OrdinalIgnoreCase) || !e.TryGetProperty("expires_in", out var n) || n.ValueKind != JsonValueKind.Number || !n.TryGetInt32(out expiresIn) || expiresIn is <= 0 or > 31536000)
+            var reply = await Request("o/token/", true);
+            var accessToken = StringField(reply, "access_token"); int expiresIn;
+            if (accessToken is null || !Valid(accessToken, 4096) || accessToken.Any(c => c <= ' ' || c >= 127) || !string.Equals(StringField(reply, "token_type"), "Bearer", StringComparison.OrdinalIgnoreCase) || !reply.TryGetProperty("expires_in", out var n) || n.ValueKind != JsonValueKind.Number || !n.TryGetInt32(out expiresIn) || expiresIn is <= 0 or > 31536000)
                 throw new ScanFailure("invalid_response");
             // The token expires early by the smaller of 60 s and a tenth of its lifetime. For 3600
             // s it renews after 3540 s; for 300 s, after 270 s. The token is also registered as a
             // secret, so any response echoing it gets aliased.
-            Bearer = t; redactToken(t); expiry = Stopwatch.GetTimestamp() + (expiresIn - Math.Min(60, expiresIn / 10)) * Stopwatch.Frequency;
+            Bearer = accessToken; redactToken(accessToken); expiry = Stopwatch.GetTimestamp() + (expiresIn - Math.Min(60, expiresIn / 10)) * Stopwatch.Frequency;
         }
         internal async Task<JsonElement> Read(string path)
         {
